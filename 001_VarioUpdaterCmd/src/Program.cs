@@ -398,7 +398,7 @@ internal class Program
         // legacy-line bootloader to enumerate.
         SharedLibrary.StartBootloader(device);
         HidDevice? hidDevice;
-        hidDevice = FindOneBootloader(DeviceLine.LegacyModel, TimeSpan.FromSeconds(4));
+        hidDevice = FindOneBootloader(DeviceLine.Vario3, TimeSpan.FromSeconds(4));
         if (hidDevice != null)
         {
             device = hidDevice;
@@ -411,7 +411,7 @@ internal class Program
         messenger.WriteAndSpeakLine(Resources.Warning);
         // Requires the bootloader to stay present and openable for 4 seconds before writing, so a
         // loose connection is caught before flashing and not during it.
-        WaitForSafeFlash(DeviceLine.LegacyModel);
+        WaitForSafeFlash(DeviceLine.Vario3);
         messenger.WriteAndSpeakLine(Resources.Updating);
         if (!SharedLibrary.FlashFirmware(device, memoryImage, LogProgress))
         {
@@ -447,8 +447,8 @@ internal class Program
         if (is340)
         {
             // The element type depends on the version installed before the update: devices that
-            // started below 2.0.0 get Type2, all others Type1.
-            SharedLibrary.SetPersistentConfigAndRestart(device, DeviceMode.HeadSetHidProtocol, installedVersion < newProtocolVersion ? BrailleElementType.Type2 : BrailleElementType.Type1);
+            // started below 2.0.0 get Sc11Old, all others Sc11.
+            SharedLibrary.SetPersistentConfigAndRestart(device, DeviceMode.VarioHID, installedVersion < newProtocolVersion ? BrailleElementType.Sc11Old : BrailleElementType.Sc11);
         }
         messenger.WriteAndSpeakLine(Resources.Succeeded);
         // Checks that exactly one bootloader of the expected line is present and can be opened,
@@ -487,11 +487,11 @@ internal class Program
         {
             // Only a legacy-line device in the legacy protocol is switched to the HID protocol;
             // the device re-enumerates, so the handle is looked up again.
-            if (SharedLibrary.GetDeviceMode(device) == DeviceMode.LegacyProtocol && SharedLibrary.GetDeviceLine(SharedLibrary.GetProductName(device)) == DeviceLine.LegacyModel)
+            if (SharedLibrary.GetDeviceMode(device) == DeviceMode.VarioClassicBrltty && SharedLibrary.GetDeviceLine(SharedLibrary.GetProductName(device)) == DeviceLine.Vario3)
             {
-                SharedLibrary.SwitchProtocol(device, DeviceMode.HeadSetHidProtocol);
-                device = FindOneDevice(TimeSpan.FromSeconds(10), candidate => SharedLibrary.GetDeviceMode(candidate) != DeviceMode.LegacyProtocol) ?? findExactlyOneDevice();
-                if (SharedLibrary.GetDeviceMode(device) == DeviceMode.LegacyProtocol)
+                SharedLibrary.SwitchProtocol(device, DeviceMode.VarioHID);
+                device = FindOneDevice(TimeSpan.FromSeconds(10), candidate => SharedLibrary.GetDeviceMode(candidate) != DeviceMode.VarioClassicBrltty) ?? findExactlyOneDevice();
+                if (SharedLibrary.GetDeviceMode(device) == DeviceMode.VarioClassicBrltty)
                 {
                     messenger.WriteAndSpeakLine(firmwareWritten ? Resources.UpdateNotVerifiable : Resources.ProtocolSwitchFailed);
                     Environment.Exit(-1);
@@ -502,7 +502,7 @@ internal class Program
         {
             // Skipped when the original mode could not be detected; if the restored device does
             // not appear within 10 seconds, the old handle is kept and no error is reported.
-            if (originalMode != DeviceMode.Undetectable && SharedLibrary.GetDeviceMode(device) != originalMode)
+            if (originalMode != DeviceMode.Unknown && SharedLibrary.GetDeviceMode(device) != originalMode)
             {
                 SharedLibrary.SwitchProtocol(device, originalMode);
                 HidDevice? restored = FindOneDevice(TimeSpan.FromSeconds(10), candidate => SharedLibrary.GetDeviceMode(candidate) == originalMode);
