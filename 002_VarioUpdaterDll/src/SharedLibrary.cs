@@ -447,6 +447,9 @@ public static class SharedLibrary
                 onProgress?.Invoke(block.Percent);
             }
 
+            // The blocks carry percents below 100, so 100 is reported once every block is written.
+            onProgress?.Invoke(100);
+
             // True only means every write was accepted by the stream; the device sends no
             // acknowledgement for any block.
             return true;
