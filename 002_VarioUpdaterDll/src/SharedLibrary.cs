@@ -539,10 +539,10 @@ public static class SharedLibrary
 
                         // No field is assigned until the timestamp has parsed, so a malformed date
                         // leaves every field at its default.
+                        info.Timestamp = DateTime.ParseExact(Regex.Replace(productDate, @"\s+", " "), "MMM d yyyy - HH:mm:ss", CultureInfo.InvariantCulture);
                         info.HardwareRevision = hwRev;
                         info.BootloaderVersion = bootLoaderVersion;
                         info.FirmwareVersion = fwVersion;
-                        info.Timestamp = DateTime.ParseExact(Regex.Replace(productDate, @"\s+", " "), "MMM d yyyy - HH:mm:ss", CultureInfo.InvariantCulture);
                         info.SerialNumber = serNo;
                     }
                     catch (Exception)

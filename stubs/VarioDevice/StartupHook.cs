@@ -54,13 +54,14 @@ namespace VarioDevice
             Directory.CreateDirectory(UsbFolder);
             Tick();
             timer = new Timer(_ => Tick(), null, 100, 100);
+            // The folder stays as the bus is when the program ends, for whoever looks at it then.
             AppDomain.CurrentDomain.ProcessExit += (s, e) =>
             {
                 lock (writtenFolders)
                 {
-                    closed = true;
                     timer.Dispose();
-                    Directory.Delete(UsbFolder, true);
+                    Tick();
+                    closed = true;
                 }
             };
         }

@@ -19,13 +19,17 @@ public class MemoryImageTests
     }
 
     [Fact]
-    public void ReadsSegmentedRecordsIntoPaddedBlocks()
+    public void ReadsSegmentedFileIntoPaddedBlocks()
     {
         byte[] text = System.Text.Encoding.ASCII.GetBytes("Vario 340 V2.1 Mar 14 2023 - 10:05:00 ");
         byte[] first = [.. text, .. Enumerable.Range(0, 64 - text.Length).Select(i => (byte)i)];
         byte[] second = Enumerable.Repeat((byte)0x11, 40).ToArray();
 
-        MemoryImage image = Read(Record(2, 0, [0x10, 0x00]), Record(0, 0x20, first), Record(0, 0x60, second), Record(1, 0, []));
+        string file = Path.GetTempFileName();
+        File.WriteAllLines(file, [Record(2, 0, [0x10, 0x00]), Record(0, 0x20, first), Record(0, 0x60, second), Record(1, 0, [])]);
+        var image = new MemoryImage();
+        image.ReadFile(file);
+        File.Delete(file);
 
         Assert.Equal(0x10020u, image.StartAddress);
         Assert.Equal("Vario 340", image.Identifier);
