@@ -51,6 +51,8 @@ namespace VarioDevice
             foreach (SimulatedDisplay display in displays)
                 display.Schedule(start, plugAfter, bootloaderAfter);
 
+            if (Directory.Exists(UsbFolder))
+                Directory.Delete(UsbFolder, true);
             Directory.CreateDirectory(UsbFolder);
             Tick();
             timer = new Timer(_ => Tick(), null, 100, 100);

@@ -24,8 +24,8 @@ public class UsbDeviceScannerTests
         try
         {
             Assert.Equal(
-                [new(0x0403, 0xfe8e, "VarioPro2 80"), new(0x0403, 0xfe8e, ""), new(0x0904, 0x6201, "Vario 340")],
-                UsbDeviceScanner.GetConnectedDevices().OrderBy(device => device.ProductName == "" ? 1 : device.VendorId == 0x0403 ? 0 : 2).ToList<UsbDeviceScanner.UsbDevice>());
+                [new(0x0403, 0xfe8e, ""), new(0x0904, 0x6201, "Vario 340"), new(0x0403, 0xfe8e, "VarioPro2 80")],
+                UsbDeviceScanner.GetConnectedDevices().OrderBy(device => device.ProductName, StringComparer.Ordinal).ToList<UsbDeviceScanner.UsbDevice>());
             Assert.Equal(["VarioPro2 80"], SharedLibrary.ScanNonUpdatableDevices());
         }
         finally
