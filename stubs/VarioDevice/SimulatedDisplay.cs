@@ -130,7 +130,7 @@ internal class SimulatedDisplay
     {
         lock (gate)
         {
-            if (generation != Generation || DateTime.UtcNow < pluggedAt || DateTime.UtcNow < backAt)
+            if (generation != Generation || !IsPresent)
                 throw new IOException("The display is not connected.");
         }
     }
