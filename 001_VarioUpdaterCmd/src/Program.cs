@@ -342,6 +342,7 @@ internal class Program
         FirmwareFileVersionInfo? versionInfo = FirmwareFileVersionInfo.GetVersionInfo(SharedLibrary.GetProductName(device));
         if (versionInfo == null)
         {
+            RestoreApplicationProtocol();
             messenger.WriteAndSpeakLine(Resources.NotSuitableProduct);
             Environment.Exit(-1);
         }
@@ -352,6 +353,7 @@ internal class Program
         }
         if (oldFirmwareVersionInfo.FirmwareVersion == null)
         {
+            RestoreApplicationProtocol();
             messenger.WriteAndSpeakLine(Resources.VersionNotReadable);
             Environment.Exit(-1);
         }
@@ -363,6 +365,7 @@ internal class Program
         // Firmware older than 1.9.0 is rejected outright rather than flashed.
         if (installedVersion < oldProtocolVersion)
         {
+            RestoreApplicationProtocol();
             messenger.WriteAndSpeakLine(Resources.NotSuitableVersion);
             Environment.Exit(-1);
         }

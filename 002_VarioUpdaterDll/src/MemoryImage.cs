@@ -1,6 +1,7 @@
 using HexIO;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -116,7 +117,7 @@ public class MemoryImage
         if (matches.Count == 0)
             return null;
         // The literal " - " is dropped so the text reads like "Mar 14 2023 10:05:00" for parsing.
-        return DateTime.Parse(matches.First().Value.Replace(" - ", " "));
+        return DateTime.Parse(matches.First().Value.Replace(" - ", " "), CultureInfo.InvariantCulture);
     }
     private void GetAllStrings()
     {

@@ -1,3 +1,4 @@
+using System.Globalization;
 using VarioUpdaterDll;
 
 namespace VarioUpdater.Tests;
@@ -39,6 +40,18 @@ public class MemoryImageTests
         Assert.Equal([(ushort)0, (ushort)62], blocks.Select(b => b.Percent));
         Assert.All(blocks, b => Assert.Equal(MemoryBlock.FlashBlockSize, b.Data.Count));
         Assert.Equal(Enumerable.Repeat((byte)0xFF, 24), blocks[1].Data.Skip(40));
+
+        // The build date reads the same under a culture with other month names and calendar.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("ar-SA");
+        try
+        {
+            Assert.Equal(new DateTime(2023, 3, 14, 10, 5, 0), Read(Record(0, 0, text), Record(1, 0, [])).Timestamp);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]

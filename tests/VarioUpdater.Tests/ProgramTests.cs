@@ -68,6 +68,11 @@ public class ProgramTests
         Assert.Equal(255, exitCode);
         Assert.Contains("The installed firmware is too old to be updated with this program.", output);
         Assert.DoesNotContain("The firmware is being updated.", output);
+
+        // A display in the BRLTTY protocol is switched to HID to read its version, and back.
+        (exitCode, _, string? productIdAtEnd) = Run("Vario 340,1.8,brltty");
+        Assert.Equal(255, exitCode);
+        Assert.Equal("6001", productIdAtEnd);
     }
 
     [Fact]
