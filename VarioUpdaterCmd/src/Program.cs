@@ -67,7 +67,7 @@ internal class Program
                 messenger.WriteAndSpeakLine(Resources.NotSuitableProduct);
                 Environment.Exit(-1);
             }
-            System.Version fileVersion = newVersionInfo.FileVersion;
+            Version fileVersion = newVersionInfo.FileVersion;
             Stream? resourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream(newVersionInfo.FileName);
             if (resourceStream == null)
             {
@@ -77,7 +77,7 @@ internal class Program
             MemoryImage memoryImage = new MemoryImage();
             try
             {
-                memoryImage.ReadStream(resourceStream!);
+                memoryImage.ReadStream(resourceStream);
             }
             catch (Exception)
             {
@@ -88,8 +88,8 @@ internal class Program
             {
                 messenger.WriteAndSpeakLine(Resources.FirmwareImage, memoryImage);
             }
-            System.Version legacyProtocolVersion = new System.Version(3, 6);
-            System.Version? installedVersion = SharedLibrary.GetDeviceVersionInfo(device).FirmwareVersion;
+            Version legacyProtocolVersion = new Version(3, 6);
+            Version? installedVersion = SharedLibrary.GetDeviceVersionInfo(device).FirmwareVersion;
             // A null version here is taken to mean firmware older than 3.6 and is still updated;
             // only a readable version at least as new as the file skips the flash.
             if (installedVersion != null)
@@ -132,7 +132,7 @@ internal class Program
                         continue;
                     }
                     nextSpeechCheckDeadline ??= DateTime.UtcNow + speechCheckInterval;
-                    if (!(DateTime.UtcNow < nextSpeechCheckDeadline))
+                    if (DateTime.UtcNow >= nextSpeechCheckDeadline)
                     {
                         break;
                     }
@@ -201,7 +201,7 @@ internal class Program
             // Waits 10 seconds for a single non-bootloader device; after that the fallback accepts
             // whatever single recognized device is present, even a bootloader, or exits when there
             // is none or several.
-            return FindOneDevice(TimeSpan.FromSeconds(10), (HidDevice candidate) => !SharedLibrary.IsBootloader(SharedLibrary.GetProductName(candidate))) ?? findExactlyOneDevice();
+            return FindOneDevice(TimeSpan.FromSeconds(10), candidate => !SharedLibrary.IsBootloader(SharedLibrary.GetProductName(candidate))) ?? findExactlyOneDevice();
         }
 
         TimeSpan speechCheckPeriod = TimeSpan.FromSeconds(10);
@@ -247,7 +247,7 @@ internal class Program
                     continue;
                 }
                 nextSpeechCheckDeadline ??= DateTime.UtcNow + speechCheckInterval;
-                if (!(DateTime.UtcNow < nextSpeechCheckDeadline))
+                if (DateTime.UtcNow >= nextSpeechCheckDeadline)
                 {
                     break;
                 }
@@ -259,7 +259,7 @@ internal class Program
                 string currentInstruction = known.Count == 0
                     ? Resources.PleaseConnectDeviceNow
                     : string.Format(known.Count == 1 ? Resources.ConnectedDeviceSingle : Resources.ConnectedDevicesMultiple,
-                        string.Join(", ", known.Select(known => known.ProductName)));
+                        string.Join(", ", known.Select(knownDevice => knownDevice.ProductName)));
                 bool announce = false;
                 if (firstAnnounce)
                 {
@@ -358,10 +358,10 @@ internal class Program
             Environment.Exit(-1);
         }
         messenger.WriteAndSpeakLine(Resources.InstalledVersion, oldFirmwareVersionInfo.FirmwareVersion.ToString(2));
-        System.Version oldProtocolVersion = new System.Version(1, 9, 0);
-        System.Version newProtocolVersion = new System.Version(2, 0, 0);
-        System.Version installedVersion = oldFirmwareVersionInfo.FirmwareVersion;
-        System.Version newFileVersion = versionInfo.FileVersion;
+        Version oldProtocolVersion = new Version(1, 9, 0);
+        Version newProtocolVersion = new Version(2, 0, 0);
+        Version installedVersion = oldFirmwareVersionInfo.FirmwareVersion;
+        Version newFileVersion = versionInfo.FileVersion;
         // Firmware older than 1.9.0 is rejected outright rather than flashed.
         if (installedVersion < oldProtocolVersion)
         {
@@ -377,16 +377,16 @@ internal class Program
             messenger.WriteAndSpeakLine(Resources.UpToDate);
             Environment.Exit(0);
         }
-        Stream? bootloaderResource = Assembly.GetExecutingAssembly().GetManifestResourceStream(versionInfo.FileName);
+        Stream? firmwareResource = Assembly.GetExecutingAssembly().GetManifestResourceStream(versionInfo.FileName);
         MemoryImage memoryImage = new MemoryImage();
-        if (bootloaderResource == null)
+        if (firmwareResource == null)
         {
             messenger.WriteAndSpeakLine(Resources.FirmwareFileNotFound);
             Environment.Exit(-1);
         }
         try
         {
-            memoryImage.ReadStream(bootloaderResource);
+            memoryImage.ReadStream(firmwareResource);
         }
         catch (Exception)
         {
@@ -400,8 +400,7 @@ internal class Program
         // The legacy path enters the bootloader by command and allows 4 seconds for exactly one
         // legacy-line bootloader to enumerate.
         SharedLibrary.StartBootloader(device);
-        HidDevice? hidDevice;
-        hidDevice = FindOneBootloader(DeviceLine.Vario3, TimeSpan.FromSeconds(4));
+        HidDevice? hidDevice = FindOneBootloader(DeviceLine.Vario3, TimeSpan.FromSeconds(4));
         if (hidDevice != null)
         {
             device = hidDevice;
@@ -456,7 +455,7 @@ internal class Program
         messenger.WriteAndSpeakLine(Resources.Succeeded);
         // Checks that exactly one bootloader of the expected line is present and can be opened,
         // then makes it the current device so the flash uses the latest handle.
-        bool WasFreshlyConnected(DeviceLine expectedLine)
+        bool IsBootloaderOpenable(DeviceLine expectedLine)
         {
             HidDevice? candidate = FindOneBootloader(expectedLine);
             if (candidate == null)
@@ -468,7 +467,7 @@ internal class Program
             {
                 return false;
             }
-            ((Stream)result!).Close();
+            result.Close();
             device = candidate;
             return true;
         }
@@ -478,7 +477,7 @@ internal class Program
             DateTime deadline = DateTime.UtcNow + TimeSpan.FromSeconds(4);
             while (DateTime.UtcNow < deadline)
             {
-                if (!WasFreshlyConnected(expectedLine))
+                if (!IsBootloaderOpenable(expectedLine))
                 {
                     messenger.WriteAndSpeakLine(Resources.ConnectionLostBeforeFlash);
                     Environment.Exit(-1);
@@ -544,13 +543,13 @@ internal class Program
     }
     internal static List<HidDevice> FindDevices()
     {
-        return SharedLibrary.ScanDevices().Where((HidDevice candidate) => SharedLibrary.IsRecognized(SharedLibrary.GetProductName(candidate))).ToList();
+        return SharedLibrary.ScanDevices().Where(candidate => SharedLibrary.IsRecognized(SharedLibrary.GetProductName(candidate))).ToList();
     }
 
     internal static List<KnownDevice> ScanDevices()
     {
-        List<KnownDevice> devices = FindDevices().Select((HidDevice hid) => new KnownDevice(SharedLibrary.GetProductName(hid), hid)).ToList();
-        devices.AddRange(SharedLibrary.ScanNonUpdatableDevices().Select((string name) => new KnownDevice(name, null)));
+        List<KnownDevice> devices = FindDevices().Select(hid => new KnownDevice(SharedLibrary.GetProductName(hid), hid)).ToList();
+        devices.AddRange(SharedLibrary.ScanNonUpdatableDevices().Select(name => new KnownDevice(name, null)));
         return devices;
     }
 
