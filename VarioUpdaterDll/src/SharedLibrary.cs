@@ -151,7 +151,7 @@ public static class SharedLibrary
 
             // A model is accepted only under its own application ID or the shared HID ID, and the
             // 340 family is also accepted under the 440 ID.
-            bool expectedMode = derivedIdentity switch
+            bool productIdFits = derivedIdentity switch
             {
                 "Vario 340" or "VarioHID 40" => device.ProductID == productIdApplication440 || device.ProductID == productIdApplication340 || device.ProductID == productIdVarioHid,
                 "Vario 440" => device.ProductID == productIdApplication440 || device.ProductID == productIdVarioHid,
@@ -160,7 +160,7 @@ public static class SharedLibrary
                 _ => false
             };
 
-            return expectedMode ? derivedIdentity : NotRecognized(productName);
+            return productIdFits ? derivedIdentity : NotRecognized(productName);
         }
     }
 
@@ -283,7 +283,7 @@ public static class SharedLibrary
                     reportBuffer[52] = switchByte;
                     // The checksum covers indexes 1 to 52, which includes the switch byte at 52,
                     // and is stored in the last byte of a 54-byte report.
-                    reportBuffer[53] = ComputeCrc8((byte[])reportBuffer[1..53].Clone());
+                    reportBuffer[53] = ComputeCrc8(reportBuffer[1..53]);
                 }
 
                 stream.SetFeature(reportBuffer);
@@ -365,13 +365,11 @@ public static class SharedLibrary
 
             if (versionInfo.Protocol == DeviceVersionInfo.DeviceProtocol.VarioClassic)
             {
-                ushort command = cmdStartBootloader;
-
                 try
                 {
                     // The command is two bytes in machine byte order with no leading report
                     // identifier, unlike StartApplication, which prepends report identifier 0.
-                    stream.Write(BitConverter.GetBytes(command));
+                    stream.Write(BitConverter.GetBytes(cmdStartBootloader));
                 }
                 catch (Exception)
                 {
@@ -399,11 +397,9 @@ public static class SharedLibrary
 
         if (stream != null)
         {
-            ushort command = cmdStartApplication;
-
             try
             {
-                byte[] commandData = BitConverter.GetBytes(command).Prepend(reportIdentifier).ToArray();
+                byte[] commandData = BitConverter.GetBytes(cmdStartApplication).Prepend(reportIdentifier).ToArray();
                 stream.Write(commandData);
             }
             catch (Exception)
@@ -506,7 +502,7 @@ public static class SharedLibrary
 
                 // Feature report 0x56 carries the full device record, and only classic-mode
                 // devices with reports of at least 54 bytes offer it.
-                if (mode != DeviceMode.VarioHID && configReportLength >= 54)
+                if (mode != DeviceMode.VarioHID && configReportLength >= (int)FeatureReportLength.ApplicationHidBaum)
                 {
                     try
                     {
