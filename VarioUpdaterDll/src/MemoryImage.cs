@@ -47,8 +47,7 @@ public class MemoryImage
     }
     public void ReadFile(string filePath)
     {
-        var fs = File.OpenRead(filePath);
-        ReadStream(fs);
+        ReadStream(File.OpenRead(filePath));
     }
     /// <summary>
     /// Rebuilds the image from scratch; state from an earlier read is cleared first.
@@ -59,7 +58,7 @@ public class MemoryImage
         Segment = 0;
         StartAddress = 0;
         Data.Clear();
-        using (var hexIO = new IntelHexStreamReader(stream))
+        using (var hexReader = new IntelHexStreamReader(stream))
         {
             int loopCounter = 0;
             do
@@ -67,10 +66,9 @@ public class MemoryImage
                 // Stops a stream that never yields an end-of-file record from looping forever.
                 if (++loopCounter > LoopCheck)
                     throw new InvalidOperationException($"More than {LoopCheck} records without an end of file record");
-                var hexRecord = hexIO.ReadHexRecord();
-                AppendData(hexRecord);
+                AppendData(hexReader.ReadHexRecord());
             }
-            while (!hexIO.State.Eof);
+            while (!hexReader.State.Eof);
             // Identifier is taken with First, so an image without a matching name throws here.
             Identifier = GetIdentifier();
             Timestamp = GetTimestamp();
@@ -84,16 +82,15 @@ public class MemoryImage
             Segment = (ushort)((intelHexRecord.Data[0] << 8) | intelHexRecord.Data[1]);
         else if (intelHexRecord.RecordType == IntelHexRecordType.Data)
         {
-            ushort offset = intelHexRecord.Offset;
             // Segment value times 16 plus the record offset, e.g. segment 0x1000 and offset 0x0020
             // give 0x10020.
-            uint address = (((uint)Segment << 4) + (uint)offset);
+            uint address = ((uint)Segment << 4) + intelHexRecord.Offset;
             if (Data.Count == 0)
             {
                 StartAddress = address;
                 Data.AddRange(intelHexRecord.Data);
             }
-            else if (address == (StartAddress + Data.Count))
+            else if (address == StartAddress + Data.Count)
             {
                 Data.AddRange(intelHexRecord.Data);
             }
@@ -112,8 +109,8 @@ public class MemoryImage
     private DateTime? GetTimestamp()
     {
         string dataString = Encoding.Default.GetString(Data.ToArray());
-        string dategpspat = "(?<MMM>Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec) (?<d>[ 0-9]{2}) (?<yyyy>[0-9]{4}) - (?<HH>[0-9]{2}):(?<mm>[0-9]{2}):(?<ss>[0-9]{2})";
-        var matches = Regex.Matches(dataString, dategpspat);
+        string timestampPattern = "(?<MMM>Jan|Feb|Mar|Apr|May|Jun|Jul|Aug|Sep|Oct|Nov|Dec) (?<d>[ 0-9]{2}) (?<yyyy>[0-9]{4}) - (?<HH>[0-9]{2}):(?<mm>[0-9]{2}):(?<ss>[0-9]{2})";
+        var matches = Regex.Matches(dataString, timestampPattern);
         if (matches.Count == 0)
             return null;
         // The literal " - " is dropped so the text reads like "Mar 14 2023 10:05:00" for parsing.
@@ -122,8 +119,8 @@ public class MemoryImage
     private void GetAllStrings()
     {
         string dataString = Encoding.Default.GetString(Data.ToArray());
-        string stringpat = "(?<weekday>[A-Za-z0-9 \\-:%\\.]{8,})";
-        foreach (Match match in Regex.Matches(dataString, stringpat))
+        string stringPattern = "(?<text>[A-Za-z0-9 \\-:%\\.]{8,})";
+        foreach (Match match in Regex.Matches(dataString, stringPattern))
         {
         }
     }
@@ -136,15 +133,13 @@ public class MemoryImage
             // and the last stays below 100.
             ushort percent = (ushort)Math.Ceiling((100.0 * i) / Data.Count);
             // Only the final block may be short; MemoryBlock pads it to full size.
-            if ((i + MemoryBlock.FlashBlockSize) <= (Data.Count))
+            if (i + MemoryBlock.FlashBlockSize <= Data.Count)
             {
-                var memoryBlock = new MemoryBlock(address, percent, Data.GetRange(i, MemoryBlock.FlashBlockSize));
-                yield return memoryBlock;
+                yield return new MemoryBlock(address, percent, Data.GetRange(i, MemoryBlock.FlashBlockSize));
             }
             else
             {
-                var memoryBlock = new MemoryBlock(address, percent, Data.GetRange(i, Data.Count - i));
-                yield return memoryBlock;
+                yield return new MemoryBlock(address, percent, Data.GetRange(i, Data.Count - i));
             }
         }
     }
